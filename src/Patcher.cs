@@ -82,7 +82,7 @@ namespace NexusLauncher
                     content = sr.ReadToEnd();
                 }
 
-                // parse lines: "<num> <commands>"
+                // parse lines: "<num> <fileName>"
                 string[] lines = content.Replace("\r", "").Split('\n');
                 HashSet<int> used = new HashSet<int>();
                 
@@ -97,12 +97,12 @@ namespace NexusLauncher
                         continue;
 
                     int num = 0;
-                    string commands = parts[1].Trim();
+                    string fileName = parts[1].Trim();
 
-                    if (int.TryParse(parts[0], out num) && num > 0 && commands.Length > 0)
+                    if (int.TryParse(parts[0], out num) && num > 0 && fileName.Length > 0)
                     {
                         // Reject path traversal
-                        if (commands.Contains("..") || Uri.IsWellFormedUriString(commands, UriKind.Absolute))
+                        if (fileName.Contains("..") || Uri.IsWellFormedUriString(fileName, UriKind.Absolute))
                         {
                             continue;
                         }
@@ -114,7 +114,7 @@ namespace NexusLauncher
                         used.Add(num);
                         PatchInfo info = new PatchInfo();
                         info.Number = num;
-                        info.FileName = commands;
+                        info.FileName = fileName;
                         info.SizeBytes = -1;
                         list.Add(info);
                     }
