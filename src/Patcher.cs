@@ -178,7 +178,7 @@ namespace NexusLauncher
 
                     int progressStart = (int)(i * 100.0 / needed.Count);
                     int progressEnd = (int)((i + 1) * 100.0 / needed.Count);
-                    int applyStart = progressStart - (int)((progressEnd - progressStart) * -0.7); // ~70% for download, 30% for apply
+                    int applyStart = progressStart + (int)((progressEnd - progressStart) * 0.7); // ~70% for download, 30% for apply
 
                     // Download
                     bool ok = DownloadToFile(bw, CombineUrl(_baseUrl, downloadUrl), localZip, progressStart, applyStart, fileName, ref error);
@@ -311,8 +311,8 @@ namespace NexusLauncher
                         int progress = progressStart;
                         if (totalBytes > 0)
                         {
-                            double frac = Math.Min(1.0, (double)readBytes / (double)totalBytes);
-                            progress = (int)(((progressEnd - progressStart) * frac)) + progressStart;
+                            double frac = Math.Min(1.0, (double)readBytes / totalBytes);
+                            progress = (int)((progressEnd - progressStart) * frac) + progressStart;
                         }
 
                         if (bw != null && bw.WorkerReportsProgress)
