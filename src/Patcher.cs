@@ -359,10 +359,6 @@ namespace NexusLauncher
 
             try
             {
-                string fullDest = Path.GetFullPath(destDir);
-                if (!fullDest.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                    fullDest += Path.DirectorySeparatorChar;
-
                 zipStream = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 za = new ZipArchive(zipStream, ZipArchiveMode.Read, false);
 
