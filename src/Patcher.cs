@@ -59,7 +59,7 @@ namespace NexusLauncher
         }
 
         // -----------------------------
-        // 1) Fetch & parse patch index
+        // Fetch & parse patch index
         // -----------------------------
         public List<PatchInfo> FetchPatchIndex(ref string error)
         {
@@ -147,7 +147,7 @@ namespace NexusLauncher
         }
 
         // -----------------------------
-        // 2) Download + extract + save
+        // Download + extract + save
         // -----------------------------
         /// <summary>
         /// Downloads and applies all missing patches in sequence.
